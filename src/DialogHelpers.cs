@@ -29,7 +29,7 @@ namespace InstantSKP
                     // A form must be shown from the thread that owns the owner's handle, so a call
                     // from another thread is marshalled and waits for the result.
                     if (ownerForm.InvokeRequired)
-                        return ownerForm.Invoke(new Func<ConvertChoice>(() => ShowSkmDialog(path, ownerForm)));
+                        return (ConvertChoice)ownerForm.Invoke(new Func<ConvertChoice>(() => ShowSkmDialog(path, ownerForm)));
                     return ShowSkmDialog(path, ownerForm);
                 }
 

@@ -11,7 +11,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.PlugIns;
 using Rhino.UI;
@@ -256,7 +255,7 @@ namespace InstantSKP
                         return;
 
                     // if Ordinary or With-transparency selected: perform ZIP processing
-                    if (mat == ConvertChoice.Ordinary || mat == ConvertChoice.WithTransparency)
+                    if (mat == ConvertChoice.Yes || mat == ConvertChoice.WithTransparency)
                     {
                         try
                         {

@@ -33,7 +33,7 @@ namespace InstantSKP
                     // The form must be created and shown on the owner's UI thread; other threads
                     // marshal across and wait for the result.
                     if (ownerForm.InvokeRequired)
-                        return ownerForm.Invoke(new Func<Result>(() => ShowDialog(path, ownerForm)));
+                        return (Result)ownerForm.Invoke(new Func<Result>(() => ShowDialog(path, ownerForm)));
                     return ShowDialog(path, ownerForm);
                 }
 
