@@ -290,7 +290,7 @@ namespace InstantSKP
                 else
                 {
                     var result = SkpImportDialog.Show(pathToImport, ownerWindow);
-                    if (result == SkpImportDialog.Result.Cancel)
+                    if (result.ImportChoice == ImportChoice.Cancel)
                         return; // User cancelled — skip import silently
                     importChoice = result.ImportChoice;
 

@@ -592,10 +592,8 @@ namespace InstantSKP
                         {
                             string msg = $"Material conversion completed with errors. Imported materials: {createdMaterials}\n\n";
                             msg += $"First error: {errors[0]}\n\nPlease try again, import materials manually, or choose a different material.";
-                            // msg already contains the count, and createdMaterials is appended to
-                            // it once more at the end.
-                            if (browserForm != null) RhinoApp.WriteLine(msg + createdMaterials);
-                            else RhinoApp.WriteLine(msg + createdMaterials);
+                            if (browserForm != null) RhinoApp.WriteLine(msg);
+                            else RhinoApp.WriteLine(msg);
                         }
                     }
                     finally

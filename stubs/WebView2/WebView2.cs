@@ -41,7 +41,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
-            return Task.Run(() => new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
         }
     }
 
@@ -110,14 +110,14 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private readonly WinForms.WebView2 control;
-        private readonly SynchronizationContext context;
         private readonly List<string> history = new List<string>();
         private int current = -1;
 
         internal CoreWebView2(WinForms.WebView2 control)
         {
             this.control = control;
-            context = SynchronizationContext.Current ?? new SynchronizationContext();
+            // Events are raised later on the control's thread, through its handle.
+            control.Handle.ToString();
             control.Page.MouseDoubleClick += (s, e) => OpenSelected();
             control.Page.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) OpenSelected(); };
         }
@@ -176,7 +176,7 @@ namespace Microsoft.Web.WebView2.Core
                     page.Items.Add(Path.GetFileName(entry));
             else
                 page.Items.Add("This page can't be reached: " + Source);
-            context.Post(_ => HistoryChanged?.Invoke(this, null), null);
+            control.BeginInvoke((Action)(() => HistoryChanged?.Invoke(this, null)));
         }
 
         private void OpenSelected()
@@ -190,7 +190,7 @@ namespace Microsoft.Web.WebView2.Core
             var operation = new CoreWebView2DownloadOperation(uri);
             string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             var args = new CoreWebView2DownloadStartingEventArgs(operation, Path.Combine(downloads, Path.GetFileName(local)),
-                target => context.Post(_ => operation.Finish(local, target), null));
+                target => control.BeginInvoke((Action)(() => operation.Finish(local, target))));
             DownloadStarting?.Invoke(this, args);
             args.Release();
         }
