@@ -25,6 +25,8 @@ namespace InstantSKP.Tests
         /// <summary>A first load deletes the marker first, so the panel opens.</summary>
         public Session(bool firstLoad = true)
         {
+            if (!Downloads.StartsWith(Path.GetTempPath()))
+                throw new InvalidOperationException("Run the tests with the README's command: it gives them a temporary HOME.");
             if (firstLoad) File.Delete(Marker);
             Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN_WEB", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/web")));
             if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
@@ -67,7 +69,7 @@ namespace InstantSKP.Tests
         public static string Answer(string title, string button, Action<Form> before = null)
         {
             Form form = null;
-            WaitFor(() => (form = Forms(title).FirstOrDefault()) != null);
+            WaitFor(() => (form = Forms(title).FirstOrDefault(f => Find<Button>(f).Any(b => b.Text == button))) != null);
             return (string)form.Invoke((Func<string>)(() =>
             {
                 before?.Invoke(form);
