@@ -57,7 +57,7 @@ namespace Rhino
         public static void Run(Assembly plugInAssembly)
         {
             var host = new Host();
-            host.CreateControl();
+            _ = host.Handle; // created now, so other threads can invoke on it from the start
             RhinoDoc.ActiveDoc = new RhinoDoc();
             UI.Panels.Registered.Clear();
             RhinoApp.Commands.Clear();

@@ -30,10 +30,16 @@ namespace InstantSKP.Tests
             if (firstLoad) File.Delete(Marker);
             Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN_WEB", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/web")));
             if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
-            thread = new Thread(() => Host.Run(typeof(InstantSKPPlugin).Assembly)) { IsBackground = true };
+            Exception failure = null;
+            thread = new Thread(() =>
+            {
+                try { Host.Run(typeof(InstantSKPPlugin).Assembly); }
+                catch (Exception e) { failure = e; }
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            WaitFor(() => Host.Current != null && Host.Current.Visible);
+            WaitFor(() => failure != null || (Host.Current != null && Host.Current.Visible));
+            if (failure != null) throw new InvalidOperationException("The host failed", failure);
         }
 
         public static RhinoDoc Doc => RhinoDoc.ActiveDoc;
@@ -45,11 +51,18 @@ namespace InstantSKP.Tests
         public static void WaitFor(Func<bool> condition, int milliseconds = 15000)
         {
             var end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!condition())
+            while (!Safely(condition))
             {
                 if (DateTime.Now > end) throw new TimeoutException();
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Windows of other threads come and go while they are read.</summary>
+        private static bool Safely(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
         }
 
         public static List<T> Find<T>(Control root) where T : Control
@@ -116,7 +129,9 @@ namespace InstantSKP.Tests
         {
             foreach (var browser in Application.OpenForms.OfType<BrowserForm>().ToArray())
                 browser.Invoke((Action)browser.Close);
-            WaitFor(() => !Application.OpenForms.OfType<BrowserForm>().Any());
+            // The command's browser thread clears its window last.
+            var field = typeof(InstantSKPCommand).GetField("browserFormInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            WaitFor(() => field.GetValue(null) == null);
             Stop();
         }
     }
