@@ -117,7 +117,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             this.control = control;
             // Events are raised later on the control's thread, through its handle.
-            control.Handle.ToString();
+            _ = control.Handle;
             control.Page.MouseDoubleClick += (s, e) => OpenSelected();
             control.Page.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) OpenSelected(); };
         }
