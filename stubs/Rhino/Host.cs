@@ -2,7 +2,12 @@
 // assembly as Rhino does: creates its PlugIn, calls OnLoad, registers its commands by
 // EnglishName, shows the main window (command history, command line, docked panels and a view
 // that lists the document), raises Idle, and calls OnShutdown when the window closes.
+// Nothing in this window scrolls: Mono's X11 driver, scrolling a window, waits for an X event that
+// the browser window's UI thread can take first, and then waits forever. So the history shows the
+// newest lines that fit, the command line takes no more than fits its width, and the document view
+// shows its listing from the top and writes it whole to standard output.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -15,9 +20,10 @@ namespace Rhino
 {
     public class Host : Form
     {
-        private readonly TextBox history = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+        private readonly List<string> historyLines = new List<string>();
+        private readonly Label history = new Label { Dock = DockStyle.Fill, UseMnemonic = false, BorderStyle = BorderStyle.Fixed3D };
         private readonly TextBox commandLine = new TextBox { Dock = DockStyle.Bottom };
-        private readonly TextBox documentView = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9f) };
+        private readonly Label documentView = new Label { Dock = DockStyle.Fill, UseMnemonic = false, BorderStyle = BorderStyle.Fixed3D, Font = new Font(FontFamily.GenericMonospace, 9f) };
         private readonly FlowLayoutPanel dockArea = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 260, FlowDirection = FlowDirection.TopDown, BorderStyle = BorderStyle.FixedSingle };
         private readonly Timer idleTimer = new Timer { Interval = 50 };
 
@@ -39,6 +45,11 @@ namespace Rhino
                 e.SuppressKeyPress = true;
                 RhinoApp.WriteLine("Command: " + script);
                 RhinoApp.RunScript(script, true);
+            };
+            commandLine.KeyPress += (s, e) =>
+            {
+                if (!char.IsControl(e.KeyChar) && TextRenderer.MeasureText(commandLine.Text + e.KeyChar, commandLine.Font).Width >= commandLine.ClientSize.Width - 8)
+                    e.Handled = true;
             };
             idleTimer.Tick += (s, e) =>
             {
@@ -90,7 +101,12 @@ namespace Rhino
         internal void AppendHistory(string line)
         {
             if (InvokeRequired) { BeginInvoke((Action)(() => AppendHistory(line))); return; }
-            history.AppendText(line + Environment.NewLine);
+            historyLines.Add(line);
+            int Height(int i) => TextRenderer.MeasureText(historyLines[i], history.Font, new Size(history.ClientSize.Width, 0), TextFormatFlags.WordBreak).Height;
+            int first = historyLines.Count - 1;
+            for (int height = Height(first); first > 0 && (height += Height(first - 1)) <= history.ClientSize.Height;)
+                first--;
+            history.Text = string.Concat(historyLines.Skip(first).Select(l => l + Environment.NewLine));
         }
 
         /// <summary>Lists the layers, objects and materials of the document.</summary>
@@ -118,6 +134,7 @@ namespace Rhino
                 foreach (var t in m.Textures) text.AppendLine($"    {t.Key}: {t.Value}");
             }
             documentView.Text = text.ToString();
+            Console.Write(text);
         }
     }
 }

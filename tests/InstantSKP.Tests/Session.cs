@@ -44,7 +44,7 @@ namespace InstantSKP.Tests
 
         public static RhinoDoc Doc => RhinoDoc.ActiveDoc;
 
-        public static string History => OnUi(() => string.Join("\n", Find<TextBox>(Host.Current).Select(t => t.Text)));
+        public static string History => OnUi(() => string.Join("\n", Find<Label>(Host.Current).Select(l => l.Text)));
 
         public static T OnUi<T>(Func<T> f) => (T)Host.Current.Invoke(f);
 
