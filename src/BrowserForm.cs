@@ -265,7 +265,10 @@ namespace InstantSKP
                     var tempRoot = Path.Combine(Path.GetTempPath(), "InstantSKP_WebView2");
                     Directory.CreateDirectory(tempRoot);
                     var env = await CoreWebView2Environment.CreateAsync(null, tempRoot);
-                    await this.webView.EnsureCoreWebView2Async(env);
+                    // A core is made once per control: one that the first attempt made is kept,
+                    // and the first attempt's handler is released.
+                    if (this.webView.CoreWebView2 == null) await this.webView.EnsureCoreWebView2Async(env);
+                    downloadHandler?.Dispose();
                     downloadHandler = new DownloadHandler(this);
                     downloadHandler.InitializeFolder();
                     downloadHandler.AttachToCoreWebView2(this.webView.CoreWebView2);

@@ -181,8 +181,7 @@ namespace InstantSKP
                     catch { hasAlpha = false; }
 
                     // Images with transparency are masked from alpha alone and threshold is
-                    // ignored; outputPath is returned even if the save failed and only a log line
-                    // was written.
+                    // ignored; if the save failed, a log line is written and null is returned.
                     if (hasAlpha)
                     {
                         // Mask transparent areas black, visible areas white
@@ -196,6 +195,7 @@ namespace InstantSKP
                         catch (Exception ex)
                         {
                             Rhino.RhinoApp.WriteLine($"MaterialTransparentHandler: ColorToWhiteTransparentToBlack failed: {ex.Message}");
+                            return null;
                         }
                         // silent on success
                         return outputPath;
@@ -229,9 +229,9 @@ namespace InstantSKP
                     }
                 }
             }
-            catch { }
-            // Any failure, even a missing input file, still returns outputPath, so the caller
-            // cannot tell whether the file was written.
+            catch { return null; }
+            // Any failure, even a missing input file, returns null above, so outputPath is
+            // returned only once the file is written.
             return outputPath;
         }
     }

@@ -25,6 +25,7 @@ namespace InstantSKP
     public class DownloadHandler : IDisposable
     {
         private string instantFolder;
+        private CoreWebView2 attachedCore;
         private readonly IWin32Window ownerWindow;
         private readonly object importLock = new object();
         private readonly List<string> pendingImports = new List<string>();
@@ -68,6 +69,7 @@ namespace InstantSKP
         public void AttachToCoreWebView2(CoreWebView2 core)
         {
             if (core == null) return;
+            attachedCore = core;
             core.DownloadStarting += Core_DownloadStarting;
         }
 
@@ -238,6 +240,9 @@ namespace InstantSKP
 
             if (pathToImport == null) return;
 
+            // Set before the dialogs, so while a dialog or the point prompt is open, Idle cannot
+            // start the next file.
+            isImporting = true;
             try
             {
                 // Different behavior for SKM vs SKP
@@ -333,9 +338,6 @@ namespace InstantSKP
                     }
                 }
 
-                // Set only after the dialogs, so while a dialog is open only the re-entrant dialog
-                // flow is exposed to Idle, not the import itself.
-                isImporting = true;
                 if (!isSkm)
                 {
                     // Only minimize/restore for regular model imports
@@ -361,6 +363,8 @@ namespace InstantSKP
                     }
                 }
 
+                // Any early return or failure after a minimize still brings the window back.
+                RestoreOwnerWindow();
                 isImporting = false;
                 lock (importLock)
                 {
@@ -520,6 +524,8 @@ namespace InstantSKP
                 try
                 {
                     var l = doc.Layers[idx];
+                    // A layer whose parent came with the import stays under that parent.
+                    if (l.ParentLayerId != Guid.Empty && !layerIdsBefore.Contains(l.ParentLayerId)) continue;
                     l.ParentLayerId = newLayerId;
                     doc.Layers.Modify(l, idx, true);
                 }
@@ -585,6 +591,7 @@ namespace InstantSKP
             try
             {
                 Rhino.RhinoApp.Idle -= RhinoApp_Idle;
+                if (attachedCore != null) attachedCore.DownloadStarting -= Core_DownloadStarting;
             }
             catch { }
         }

@@ -47,6 +47,10 @@ namespace InstantSKP
                 }
                 catch { /* fallthrough to create new */ }
             }
+            // A window that its thread is still making will show, so no second one is started; a
+            // closed window is forgotten here, as its thread leaves the fields to the new one.
+            if (browserThread != null && browserFormInstance == null) return Result.Success;
+            browserFormInstance = null;
 
             // Create browser on separate STA thread
             browserThread = new Thread(() =>
@@ -54,7 +58,9 @@ namespace InstantSKP
                 try
                 {
                     Application.EnableVisualStyles();
-                    Application.SetCompatibleTextRenderingDefault(false);
+                    // This throws once the process has windows, as it has inside Rhino; the setting
+                    // is then left as it is.
+                    try { Application.SetCompatibleTextRenderingDefault(false); } catch (InvalidOperationException) { }
                     browserFormInstance = new BrowserForm("https://3dwarehouse.sketchup.com/search/models");
                     Application.Run(browserFormInstance);
                 }
@@ -65,9 +71,12 @@ namespace InstantSKP
                 finally
                 {
                     // Clearing these fields when the loop ends lets the next command start a fresh
-                    // window.
-                    browserFormInstance = null;
-                    browserThread = null;
+                    // window; a thread that a newer window has replaced leaves them to it.
+                    if (browserThread == Thread.CurrentThread)
+                    {
+                        browserFormInstance = null;
+                        browserThread = null;
+                    }
                 }
             });
             browserThread.SetApartmentState(ApartmentState.STA);

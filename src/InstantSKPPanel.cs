@@ -87,8 +87,11 @@ namespace InstantSKP
                 {
                     using (var s = asm.GetManifestResourceStream(embeddedPngKey))
                     {
+                        // An image read from a stream needs the stream while it lives, so a copy
+                        // is kept and the stream closed.
                         if (s != null)
-                            assetsImg = System.Drawing.Image.FromStream(s);
+                            using (var img = System.Drawing.Image.FromStream(s))
+                                assetsImg = new System.Drawing.Bitmap(img);
                     }
                 }
                 catch

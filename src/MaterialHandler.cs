@@ -75,6 +75,7 @@ namespace InstantSKP
                     }));
                 }
                 catch { }
+                try { Directory.Delete(tempDir, true); } catch { }
                 return;
             }
 
@@ -95,6 +96,7 @@ namespace InstantSKP
                     }));
                 }
                 catch { }
+                try { Directory.Delete(tempDir, true); } catch { }
                 return;
             }
 
@@ -339,8 +341,10 @@ namespace InstantSKP
                             string alphaOutPath = Path.Combine(materialFolder, alphaName);
                             // The cutout file is written next to the albedo as "<albedo
                             // name>_alpha.png" and overwrites any earlier one. 0.9f is passed
-                            // through to the cutout helper unchanged.
-                            MaterialTransparentHandler.CreateCutoutFromAlbedo(albedoPath, alphaOutPath, 0.9f);
+                            // through to the cutout helper unchanged. Null means that it was not
+                            // written: the failure is reported and nothing is assigned.
+                            if (MaterialTransparentHandler.CreateCutoutFromAlbedo(albedoPath, alphaOutPath, 0.9f) == null)
+                                throw new IOException("the alpha mask could not be written to " + alphaOutPath);
                             try
                             {
                                 // The property names are tried in the order listed, and the first
@@ -556,6 +560,9 @@ namespace InstantSKP
                 }
             }
 
+            // The textures were copied out of the temporary folder, so it is no longer needed.
+            try { Directory.Delete(tempDir, true); } catch { }
+
             // Notify and bring UI to front
             try
             {
@@ -636,10 +643,13 @@ namespace InstantSKP
                 // also strip trailing numeric suffix like "_0001" from requested base
                 string trimmedBase = System.Text.RegularExpressions.Regex.Replace(requestedBase, "_[0-9]+$", "");
 
-                // Every extracted file is a candidate, including document.xml and non-images. The
-                // first file in enumeration order that passes any test below is returned.
+                // Every extracted file but the package's own XML and the copy of the package is a
+                // candidate. The first file in enumeration order that passes any test below is
+                // returned.
                 foreach (var f in Directory.GetFiles(tempFolder, "*", SearchOption.AllDirectories))
                 {
+                    string ext = Path.GetExtension(f).ToLowerInvariant();
+                    if (ext == ".xml" || ext == ".zip" || ext == ".skm") continue;
                     string candidateBase = Path.GetFileNameWithoutExtension(f).ToLowerInvariant();
 
                     // exact or stem matches
@@ -715,8 +725,8 @@ namespace InstantSKP
         // Uses reflection fallback so we don't require specific Rhino SDK method names to compile.
         private static void TryAssignTexture(Material mat, List<string> copiedFiles, string requestedName, params string[] methodOrPropNames)
         {
-            // if no copied files and requestedName is null/empty => nothing to assign
-            if (string.IsNullOrEmpty(requestedName) && (copiedFiles == null || copiedFiles.Count == 0)) return;
+            // if no copied files or requestedName is null/empty => nothing to assign
+            if (string.IsNullOrEmpty(requestedName) || (copiedFiles == null || copiedFiles.Count == 0)) return;
 
             // find candidate that matches requested filename
             string candidate = null;

@@ -64,7 +64,8 @@ namespace InstantSKP.Tests
                 Assert.Equal(0.25, oak.Transparency, 3);
                 Assert.Equal(0.6, oak.RoughnessFactor, 3);
                 Assert.Equal(Path.Combine(Downloads, "Oak Grille", "oak_grille.png"), oak.Textures["Bitmap"]);
-                Assert.False(oak.Textures.ContainsKey("Opacity"));
+                // No other map is declared, so the albedo is the only texture.
+                Assert.Equal(new[] { "Bitmap" }, oak.Textures.Keys);
                 var layer = OnUi(() => Doc.Layers[Doc.Layers.FindByFullPath("material - Oak Grille", -1)]);
                 Assert.Equal(0, layer.RenderMaterialIndex);
                 Assert.Equal(MaterialSource.Layer, layer.RenderMaterialSource);
@@ -117,6 +118,12 @@ namespace InstantSKP.Tests
                 WaitFor(() => History.Contains("Material conversion completed with errors. Imported materials: 1"));
                 Assert.Contains("First error: Failed to copy texture", History);
                 Assert.Contains("choose a different material." + Environment.NewLine, History);
+
+                // A folder where the alpha mask goes: the mask cannot be written.
+                Directory.CreateDirectory(Path.Combine(Downloads, "Stone", "stone_alpha.png"));
+                Process(Skm("<m:material name=\"Stone\" textureFilename=\"stone.png\"/>", "stone.png"), ConvertChoice.WithTransparency);
+                WaitFor(() => History.Contains("First error: CreateCutoutFromAlbedo failed for Stone"));
+                Assert.Equal(OpacityMode.Blend, Materials().Last().OpacityMode);
             }
         }
 
