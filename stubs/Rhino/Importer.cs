@@ -1,7 +1,6 @@
 // Stand-in for Rhino's file import (Rhino and its SketchUp reader cannot run here): reads the
 // file as Wavefront OBJ text. "v x y z" lines are points; a "g name" or "o name" line puts the
-// points after it on a layer of that name, made when missing ("seat::cushion" is a layer cushion
-// nested in the layer seat, as in Rhino's layer paths); each group becomes one object.
+// points after it on a layer of that name, made when missing; each group becomes one object.
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
@@ -39,14 +38,9 @@ namespace Rhino
                 else if (parts.Length >= 2 && (parts[0] == "g" || parts[0] == "o"))
                 {
                     AddGroup();
-                    string layerPath = null;
-                    layer = -1;
-                    foreach (var name in string.Join(" ", parts.Skip(1)).Split(new[] { "::" }, System.StringSplitOptions.None))
-                    {
-                        layerPath = layerPath == null ? name : layerPath + "::" + name;
-                        int found = doc.Layers.FindByFullPath(layerPath, -1);
-                        layer = found >= 0 ? found : doc.Layers.Add(name, Color.Black, layer);
-                    }
+                    string name = string.Join(" ", parts.Skip(1));
+                    layer = doc.Layers.FindByFullPath(name, -1);
+                    if (layer < 0) layer = doc.Layers.Add(name, Color.Black);
                 }
             }
             AddGroup();

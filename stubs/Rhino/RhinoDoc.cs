@@ -157,15 +157,6 @@ namespace Rhino.DocObjects
                 return layers.Count - 1;
             }
 
-            /// <summary>Adds a layer under the layer at parentIndex, or a top-level one when it is -1.</summary>
-            internal int Add(string layerName, Color layerColor, int parentIndex)
-            {
-                if (parentIndex < 0) return Add(layerName, layerColor);
-                layers.Add(new Layer { Name = layerName, Color = layerColor, ParentLayerId = layers[parentIndex].Id });
-                RhinoDoc.Changed = true;
-                return layers.Count - 1;
-            }
-
             public bool Modify(Layer newSettings, int layerIndex, bool quiet)
             {
                 if (layerIndex < 0 || layerIndex >= layers.Count) return false;

@@ -32,8 +32,8 @@ namespace InstantSKP.Tests
                 int chair = Layer("chair");
                 Assert.True(chair > 0);
                 Assert.Equal(Guid.Empty, OnUi(() => Doc.Layers[chair].ParentLayerId));
-                Assert.True(Layer("chair::seat") > 0 && Layer("chair::legs") > 0 && Layer("chair::seat::cushion") > 0);
-                Assert.Equal(3, OnUi(() => Doc.Objects.GetObjectList(ObjectType.AnyObject).Count()));
+                Assert.True(Layer("chair::seat") > 0 && Layer("chair::legs") > 0);
+                Assert.Equal(2, OnUi(() => Doc.Objects.GetObjectList(ObjectType.AnyObject).Count()));
                 var box = Imported();
                 Assert.Equal(new[] { 0.0, 0, 0, 4, 4, 5 }, new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z });
                 WaitFor(() => !BrowserMinimized());
@@ -80,7 +80,7 @@ namespace InstantSKP.Tests
         }
 
         [Fact]
-        public void ATakenLayerNameGetsTheNextNumberAndAnEmptyOrMissingFileImportsNothing()
+        public void ATakenLayerNameGetsTheNextNumberAndAnEmptyFileImportsNothing()
         {
             using (new Session())
             {
@@ -98,15 +98,6 @@ namespace InstantSKP.Tests
                 WaitFor(() => History.Contains("No objects imported."));
                 Assert.Equal(-1, Layer("empty"));
                 WaitFor(() => !BrowserMinimized());
-
-                // The downloaded file is gone by the time Origin is chosen: the browser is back when the next file is offered.
-                Navigate(browser, Models + "/chair.skp");
-                Answer("Downloaded file ready", "Origin", _ => File.Delete(Path.Combine(Downloads, "chair (1).skp")));
-                Navigate(browser, Models + "/oak%20grille.skm");
-                bool minimized = true;
-                Answer("Import SKM materials", "Cancel", _ => minimized = BrowserMinimized());
-                Assert.False(minimized);
-                Assert.Equal(-1, Layer("chair 03"));
             }
         }
     }

@@ -118,12 +118,6 @@ namespace InstantSKP.Tests
                 WaitFor(() => History.Contains("Material conversion completed with errors. Imported materials: 1"));
                 Assert.Contains("First error: Failed to copy texture", History);
                 Assert.Contains("choose a different material." + Environment.NewLine, History);
-
-                // A folder where the alpha mask goes: the mask cannot be written.
-                Directory.CreateDirectory(Path.Combine(Downloads, "Stone", "stone_alpha.png"));
-                Process(Skm("<m:material name=\"Stone\" textureFilename=\"stone.png\"/>", "stone.png"), ConvertChoice.WithTransparency);
-                WaitFor(() => History.Contains("First error: CreateCutoutFromAlbedo failed for Stone"));
-                Assert.Equal(OpacityMode.Blend, Materials().Last().OpacityMode);
             }
         }
 

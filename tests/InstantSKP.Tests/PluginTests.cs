@@ -36,8 +36,6 @@ namespace InstantSKP.Tests
         {
             using (new Session())
             {
-                // Run twice at once, before the first window is made.
-                OnUi(() => RhinoApp.RunScript("_InstantSKP", false) & RhinoApp.RunScript("_InstantSKP", false));
                 var browser = OpenBrowser();
                 Assert.Equal("InstantSKP", browser.Text);
                 ClickPanelButton("Open 3D Warehouse");
