@@ -8,10 +8,6 @@ using Rhino.Geometry;
 
 namespace InstantSKP
 {
-    /// <summary>
-    /// Numeric order matters: ShowSkmDialog casts its int choice straight to this enum, so 0 = Yes,
-    /// 1 = No, 2 = Cancel, 3 = WithTransparency.
-    /// </summary>
     public enum ConvertChoice { Yes, No, Cancel, WithTransparency }
 
     // Dialog for SKM materials — three buttons: Import material / Import with transparency / Cancel
@@ -74,12 +70,12 @@ namespace InstantSKP
                 // overlap.
                 var btnCancel = new Button { Text = "Cancel", Left = Math.Max(dlg.ClientSize.Width - 100, 60 + 140 + 20 + 220 + 20), Width = 80, Top = btnTop, Height = btnH };
 
-                // Closing the window without a button, through the title bar, keeps 1 and returns
-                // No; Escape clicks Cancel through CancelButton and returns 2.
-                int choice = 1; // default No
-                btnImport.Click += (s, e) => { choice = 0; dlg.DialogResult = DialogResult.OK; dlg.Close(); };
-                btnImportTransparency.Click += (s, e) => { choice = 3; dlg.DialogResult = DialogResult.OK; dlg.Close(); };
-                btnCancel.Click += (s, e) => { choice = 2; dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
+                // Closing the window without a button, through the title bar, keeps No; Escape
+                // clicks Cancel through CancelButton and returns Cancel.
+                ConvertChoice choice = ConvertChoice.No;
+                btnImport.Click += (s, e) => { choice = ConvertChoice.Yes; dlg.DialogResult = DialogResult.OK; dlg.Close(); };
+                btnImportTransparency.Click += (s, e) => { choice = ConvertChoice.WithTransparency; dlg.DialogResult = DialogResult.OK; dlg.Close(); };
+                btnCancel.Click += (s, e) => { choice = ConvertChoice.Cancel; dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
 
                 dlg.Controls.Add(btnImport);
                 dlg.Controls.Add(btnImportTransparency);
@@ -96,7 +92,7 @@ namespace InstantSKP
                 {
                     if (owner != null) dlg.ShowDialog(owner);
                     else dlg.ShowDialog();
-                    return (ConvertChoice)choice;
+                    return choice;
                 }
                 catch { }
             }
