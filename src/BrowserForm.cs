@@ -136,7 +136,7 @@ namespace InstantSKP
 
                 // The smaller ratio makes the image fit both ways. A 64x32 source into 18x18 gives
                 // scale 0.28125, so the image is drawn at 18x9 with y = 4.
-                float scale = System.Math.Min((float)destSize.Width / (float)src.Width, (float)destSize.Height / (float)src.Height);
+                float scale = System.Math.Min((float)destSize.Width / src.Width, (float)destSize.Height / src.Height);
                 int newW = (int)(src.Width * scale);
                 int newH = (int)(src.Height * scale);
                 int x = (destSize.Width - newW) / 2;

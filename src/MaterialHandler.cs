@@ -825,7 +825,7 @@ namespace InstantSKP
 
                     // A zero-size image samples nothing and is treated as not dark.
                     if (total == 0) return false;
-                    double frac = (double)darkCount / (double)total;
+                    double frac = (double)darkCount / total;
                     RhinoApp.WriteLine($"MaterialHandler: AnalyzeImageForBlackRegions {Path.GetFileName(filePath)} darkFrac={frac:F3} (threshold={fractionThreshold})");
                     return frac >= fractionThreshold;
                 }
@@ -866,7 +866,7 @@ namespace InstantSKP
 
                     // A zero-size image samples nothing and is treated as not light.
                     if (total == 0) return false;
-                    double frac = (double)lightCount / (double)total;
+                    double frac = (double)lightCount / total;
                     return frac >= fractionThreshold;
                 }
             }

@@ -46,10 +46,9 @@ namespace InstantSKP
 
             float q = l < 0.5f ? l * (1 + s) : l + s - l * s;
             float p = 2 * l - q;
-            float hk = h;
-            float tr = HueToRgb(p, q, hk + 1f / 3f);
-            float tg = HueToRgb(p, q, hk);
-            float tb = HueToRgb(p, q, hk - 1f / 3f);
+            float tr = HueToRgb(p, q, h + 1f / 3f);
+            float tg = HueToRgb(p, q, h);
+            float tb = HueToRgb(p, q, h - 1f / 3f);
 
             // Truncation, not rounding: 0.4 × 255 = 102.0 becomes 102, but values just under a
             // whole number drop by one.
