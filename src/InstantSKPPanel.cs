@@ -104,7 +104,7 @@ namespace InstantSKP
                 // Kept in a field so Dispose can free it.
                 panelIconImage = assetsImg;
                 var pb = new PictureBox { Image = panelIconImage, SizeMode = PictureBoxSizeMode.Zoom, Size = new System.Drawing.Size(24, 24), Padding = new Padding(2), Cursor = Cursors.Hand };
-                pb.Click += (s, e) => BtnOpen_Click(s, e);
+                pb.Click += BtnOpen_Click;
                 pb.Margin = new Padding(0,0,6,0);
                 panelChildA = pb;
             }
@@ -140,14 +140,14 @@ namespace InstantSKP
             {
                 folderIconImage = folderImg;
                 var pb2 = new PictureBox { Image = folderIconImage, SizeMode = PictureBoxSizeMode.Zoom, Size = new System.Drawing.Size(24, 24), Padding = new Padding(2), Cursor = Cursors.Hand };
-                pb2.Click += (s2, e2) => BtnOpenFolder_Click(s2, e2);
+                pb2.Click += BtnOpenFolder_Click;
                 pb2.Margin = new Padding(0,0,6,0);
                 panelChildB = pb2;
             }
             else
             {
                 var btn2 = new Button { Text = "Open Folder", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(6,4,6,4) };
-                btn2.Click += (s,e)=> BtnOpenFolder_Click(s,e);
+                btn2.Click += BtnOpenFolder_Click;
                 panelChildB = btn2;
             }
 
