@@ -590,17 +590,14 @@ namespace InstantSKP
                     {
                         if (errors.Count == 0)
                         {
-                            // Both branches write the same line to the Rhino command line. No
-                            // dialog is shown on success.
-                            if (browserForm != null) RhinoApp.WriteLine("Material conversion completed successfully. Imported materials: " + createdMaterials);
-                            else RhinoApp.WriteLine("Material conversion completed successfully. Imported materials: " + createdMaterials);
+                            // No dialog is shown on success.
+                            RhinoApp.WriteLine("Material conversion completed successfully. Imported materials: " + createdMaterials);
                         }
                         else
                         {
                             string msg = $"Material conversion completed with errors. Imported materials: {createdMaterials}\n\n";
                             msg += $"First error: {errors[0]}\n\nPlease try again, import materials manually, or choose a different material.";
-                            if (browserForm != null) RhinoApp.WriteLine(msg);
-                            else RhinoApp.WriteLine(msg);
+                            RhinoApp.WriteLine(msg);
                         }
                     }
                     finally

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 using Rhino.Geometry;
 
 namespace InstantSKP
@@ -102,11 +101,6 @@ namespace InstantSKP
 
         private static void DialogSetForeground(Form dlg)
         {
-            try
-            {
-                typeof(Marshal).GetMethod("GetLastWin32Error"); // noop, keeps Marshal referenced
-            }
-            catch { }
             try
             {
                 // Ensure dialog goes on top via TopMost; avoid Control.Handle access from different threads
